@@ -35,7 +35,7 @@ using System.Net.Http.Headers; using System.IO.Compression; namespace VeldeLia.L
             // 15 seconds and 64 KiB, matching EnvelopeLimit. Invalid UTF-8 throws.
             using(CancellationTokenSource timeout=CancellationTokenSource.CreateLinkedTokenSource(cancel)){timeout.CancelAfter(TimeSpan.FromSeconds(15));using(MemoryStream data=new MemoryStream()){await Copy(trust.manifestUrl,trust,data,65536,timeout.Token);return new System.Text.UTF8Encoding(false,true).GetString(data.ToArray());}}
         }
-        public async Task Download(Vehicles.PlatformRelease release,Vehicles.PlatformUpdateTrust trust,string path,Action<long> progress,CancellationToken cancel){
+        public async Task Download(Vehicles.PlatformRelease release,Vehicles.PlatformUpdateTrust trust,string path,Action<long> progress=null,CancellationToken cancel=default){
             // Only a release that carries verified digests may be downloaded.
             if(!trust.Allows(release.artifactUrl)||release.bytes<1||!Vehicles.PlatformReleaseData.Digest(release.sha256)||!Vehicles.PlatformReleaseData.Digest(release.digest))throw new InvalidDataException("Verified release identity required");
             // Every path used, including the backup checkpoint, passes ReleaseStore.NoLinks before

@@ -30,6 +30,8 @@ namespace ApexLauncher
         private string GameDir { get { return Path.Combine(GameRoot ?? Root, "Game"); } }
         private string VersionFile { get { return Path.Combine(GameRoot ?? Root, "version.txt"); } }
         private RemoteInfo remote = null;
+        // the update server; APEX_UPDATE_SERVER points it elsewhere (a test or stand-in server)
+        private readonly string Server = Environment.GetEnvironmentVariable("APEX_UPDATE_SERVER") ?? "http://203.0.113.10:8080";
         private bool busy = false;
 
         public LauncherForm()
@@ -60,7 +62,7 @@ namespace ApexLauncher
                 Text = "Website", Font = new Font("Segoe UI", 9.5f), LinkColor = Dim, ActiveLinkColor = Accent,
                 AutoSize = true, Location = new Point(32, 252)
             };
-            site.LinkClicked += delegate { try { Process.Start("http://203.0.113.10:8080/"); } catch {} };
+            site.LinkClicked += delegate { try { Process.Start(Server + "/"); } catch {} };
 
             folder = new LinkLabel
             {
@@ -252,7 +254,7 @@ namespace ApexLauncher
                 string me = Application.ExecutablePath;
                 string newExe = me + ".new", oldExe = me + ".old";
                 UI(delegate { status.Text = "Updating the launcher..."; });
-                using (var wc = new WebClient()) wc.DownloadFile("http://203.0.113.10:8080/ApexLauncher.exe?t=" + DateTime.UtcNow.Ticks, newExe);
+                using (var wc = new WebClient()) wc.DownloadFile(Server + "/ApexLauncher.exe?t=" + DateTime.UtcNow.Ticks, newExe);
                 if (new FileInfo(newExe).Length < 10000) { File.Delete(newExe); return false; }
                 if (File.Exists(oldExe)) File.Delete(oldExe);
                 File.Move(me, oldExe); // a running exe can be renamed (not overwritten) on Windows
@@ -318,7 +320,7 @@ namespace ApexLauncher
                 using (var wc = new WebClient())
                 {
                     wc.Headers[HttpRequestHeader.CacheControl] = "no-cache";
-                    json = wc.DownloadString("http://203.0.113.10:8080/version.json?t=" + DateTime.UtcNow.Ticks);
+                    json = wc.DownloadString(Server + "/version.json?t=" + DateTime.UtcNow.Ticks);
                 }
                 remote = new RemoteInfo
                 {
@@ -397,7 +399,7 @@ namespace ApexLauncher
                         });
                     };
                     wc.DownloadFileCompleted += delegate(object s, System.ComponentModel.AsyncCompletedEventArgs e) { err = e.Error; done.Set(); };
-                    wc.DownloadFileAsync(new Uri("http://203.0.113.10:8080/builds/" + remote.File), zipPath);
+                    wc.DownloadFileAsync(new Uri(Server + "/builds/" + remote.File), zipPath);
                     done.WaitOne();                     // runs off the UI thread, so this is fine
                 }
                 if (err != null) throw err;

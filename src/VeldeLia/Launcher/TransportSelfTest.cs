@@ -30,8 +30,8 @@ static class TransportSelfTest
  /// after exactly 1 KiB.
  /// </summary>
  sealed class DropStream(byte[] bytes):MemoryStream(bytes)
- {public override ValueTask<int> ReadAsync(Memory<byte> buffer,CancellationToken token=default)
-   {if(Position>=1024)throw new IOException("injected socket body reset");return base.ReadAsync(buffer.Slice(0,Math.Min(buffer.Length,1024)),token);}
+ {public override Task<int> ReadAsync(byte[] buffer,int offset,int count,CancellationToken token)
+   {if(Position>=1024)throw new IOException("injected socket body reset");return base.ReadAsync(buffer,offset,Math.Min(count,1024),token);}
  }
  public static async Task Run(string root,PlatformUpdateTrust trust,Action<bool,string> check,Func<Func<Task>,string,Task> reject)
  {
