@@ -71,12 +71,22 @@ public class ApexLauncherTests
         Ui.On(form, () => Ui.Call(FormType, form, "OnPlay"));
         Status(form, "The game isn't installed yet.");
         Ui.Close(form);
-        string dir = Install(home, "1.0.0"), mark = Path.Combine(dir, "Game", "started.txt");
-        form = Start();
+        string game = Path.Combine(Install(home, "1.0.0"), "Game"), shipping = Path.Combine(game, "RacingGame", "Binaries", "Win64");
+        Played(game, "RacingGame.exe");
+        // The shipping build beside it is started instead when present.
+        Directory.CreateDirectory(shipping);
+        File.Copy(Path.Combine(game, "RacingGame.exe"), Path.Combine(shipping, "RacingGame-Win64-Shipping.exe"));
+        Played(shipping, "RacingGame-Win64-Shipping.exe");
+    }
+    /// <summary>Play, then the stand-in game's mark beside it names the exe.</summary>
+    static void Played(string folder, string exe)
+    {
+        string mark = Path.Combine(folder, "started.txt");
+        var form = Start();
         Status(form, "Up to date (version 1.0.0).");
         Ui.On(form, () => Ui.Call(FormType, form, "OnPlay"));
         for (int i = 0; i < 100 && !File.Exists(mark); i++) Thread.Sleep(100);
-        Assert.Contains(Path.Combine(dir, "Game", "RacingGame.exe"), File.ReadAllText(mark));
+        Assert.Contains(exe + " ", File.ReadAllText(mark));
         Assert.True(form.IsDisposed || !Ui.On(form, () => form.Visible));
     }
 

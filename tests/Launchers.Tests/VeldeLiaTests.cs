@@ -143,6 +143,8 @@ public class VeldeLiaTests
         var box = RunMain(null, out var thread);
         Assert.Equal("VeldeLia Launcher", Ui.On(box, () => box.Text));
         Assert.IsNotType<LauncherWindow>(box);
+        // The message box shows the missing file's error.
+        Assert.Contains(box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic), field => field.GetValue(box) is string text && text.Contains("trust.json"));
         Ui.Close(box);
         // The next Main may take the instance mutex once this one has ended.
         Assert.True(thread.Join(10000));
