@@ -47,6 +47,7 @@ public class ApexLauncherTests
         Assert.True(Playable(form));
         Assert.False(Directory.Exists(Path.Combine(dir, "Game.new")));
         Ui.Close(form);
+        Home.Publish("apex", "1.0.1");
     }
 
     [Fact]

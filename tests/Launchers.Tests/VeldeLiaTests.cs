@@ -22,9 +22,9 @@ public class VeldeLiaTests
     static string Www => Path.Combine(Home.Stubs, "www", "veldelia");
 
     /// <summary>Publishes build N and reads the trust.json that the publisher wrote for the launcher.</summary>
-    static PlatformUpdateTrust Publish(int build)
+    static PlatformUpdateTrust Publish(int build, bool automaticDownload = false)
     {
-        Home.Publish("veldelia", build.ToString());
+        Home.Publish("veldelia", build.ToString(), automaticDownload ? "auto" : "");
         return JsonSerializer.Deserialize<PlatformUpdateTrust>(File.ReadAllText(Path.Combine(Home.Stubs, "trust.json")), ReleaseStore.Json)!;
     }
     static LauncherController Controller(Home home, PlatformUpdateTrust trust) =>
@@ -61,11 +61,12 @@ public class VeldeLiaTests
     public async Task DownloadVerifiesTheArtifactAndCancelKeepsTheGame()
     {
         using var home = new Home();
-        var controller = Controller(home, Publish(1));
-        await controller.Check();
+        // With automaticDownload the check downloads right away; Cancel stops that download.
+        var controller = Controller(home, Publish(1, automaticDownload: true));
         controller.Changed = () => { if (controller.Status.StartsWith("Downloading ")) controller.Cancel(); };
-        await controller.Download();
+        await controller.Check();
         Assert.Equal("Cancelled; existing game preserved", controller.Status);
+        Assert.Equal(1, controller.Available!.build);
         Assert.False(File.Exists(controller.Package));
         controller.Changed = null;
         await controller.Download();
