@@ -1,5 +1,6 @@
 # Sourced by test.sh and start.sh: installs what is missing (Mono, Xvfb, nginx), gives a display
 # (Xvfb on :99 where DISPLAY is unset) and builds the solution.
+export PATH="$PATH:/usr/sbin:/sbin"
 need=()
 command -v mono >/dev/null || need+=(mono-complete)
 command -v Xvfb >/dev/null || need+=(xvfb)

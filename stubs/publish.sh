@@ -8,6 +8,7 @@
 #   stubs/publish.sh serve                     only start the server
 # State (served files, keys, trust.json) lives in $STUBS_DIR, /tmp/launcher-stubs unless set.
 set -euo pipefail
+PATH=$PATH:/usr/sbin:/sbin
 repo=$(cd "$(dirname "$0")/.." && pwd)
 state=${STUBS_DIR:-/tmp/launcher-stubs}
 game=$repo/stubs/game/bin/Debug/net48/StandInGame.exe
