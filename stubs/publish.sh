@@ -38,7 +38,8 @@ tls() {
 serve() {
     tls
     cp "$repo/stubs/nginx.conf" "$state/nginx.conf"
-    if [ -f "$state/nginx.pid" ] && kill -0 "$(cat "$state/nginx.pid")" 2>/dev/null; then return; fi
+    # A pid file left by a killed nginx may name another process now.
+    if [ -f "$state/nginx.pid" ] && [ "$(cat "/proc/$(cat "$state/nginx.pid")/comm" 2>/dev/null)" = nginx ]; then return; fi
     nginx -p "$state/" -e "$state/error.log" -c "$state/nginx.conf"
 }
 
