@@ -71,6 +71,8 @@ public class VeldeLiaTests
         await controller.Download();
         Assert.Equal("Download verified; install when game is closed", controller.Status);
         Assert.Equal(controller.Available!.sha256, PlatformReleaseData.FileHash(controller.Package!));
+        // Leave a build published that the start command's launcher does not download by itself.
+        Publish(1);
     }
 
     [Fact]
