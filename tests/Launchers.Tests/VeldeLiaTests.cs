@@ -89,6 +89,10 @@ public class VeldeLiaTests
         var release = new PlatformRelease { maxFiles = 10, unpackedBytes = 1000, executable = "ApexDragRacing.exe" };
         Assert.Equal("Unsafe ZIP component", Assert.Throws<IOException>(() => ReleaseStore.Extract(zip, staging, release)).Message);
         Assert.False(File.Exists(Path.Combine(home.Dir, "escaped.txt")) || File.Exists(Path.Combine(staging, "ApexDragRacing.exe")));
+        // The game starting during preparation fails the install, and no partial folder stays.
+        var store = new ReleaseStore(Path.Combine(home.Dir, "store")); int checks = 0;
+        Assert.Equal("Game started during preparation; retry when closed", Assert.Throws<IOException>(() => store.Stage(controller.Package!, controller.Available!, controller.Envelope!, () => checks++ > 0)).Message);
+        Assert.Empty(Directory.GetFileSystemEntries(store.Versions));
     }
 
     [Fact]

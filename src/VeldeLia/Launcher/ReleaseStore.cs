@@ -106,7 +106,7 @@ public sealed class ReleaseStore
             Save();
             return destination;
         }
-        catch { throw; }
+        catch { try { if (Directory.Exists(staging)) Directory.Delete(staging, true); } catch { } throw; }
     }
     public string VersionPath(string folder)
     {
