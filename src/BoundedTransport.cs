@@ -1,5 +1,5 @@
 using System.Net; using System.Security.Cryptography;
-using System.Net.Http.Headers; using System.IO.Compression; namespace VeldeLia.Launcher {
+using System.Net.Http.Headers; namespace VeldeLia.Launcher {
     /// <summary>
     /// Downloads the manifest and artifact, with size, origin and encoding checks and a resumable
     /// checkpoint.

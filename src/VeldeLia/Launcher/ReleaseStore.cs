@@ -1,10 +1,7 @@
-using System.Collections.Concurrent;
 using System.IO.Compression;
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using VeldeLia.Vehicles;
 

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
