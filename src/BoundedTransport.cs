@@ -33,7 +33,7 @@ using System.Net.Http.Headers; namespace VeldeLia.Launcher {
         public BoundedTransport(HttpMessageHandler handler=null){client=handler==null?new HttpClient(new HttpClientHandler{AllowAutoRedirect=false,AutomaticDecompression=DecompressionMethods.None}):new HttpClient(handler);client.Timeout=System.Threading.Timeout.InfiniteTimeSpan;}
         public async Task<string> Manifest(Vehicles.PlatformUpdateTrust trust,CancellationToken cancel){
             // 15 seconds and 64 KiB, matching EnvelopeLimit. Invalid UTF-8 throws.
-            using(CancellationTokenSource timeout=CancellationTokenSource.CreateLinkedTokenSource(cancel)){timeout.CancelAfter(TimeSpan.FromSeconds(15));using(MemoryStream data=new MemoryStream()){await Copy(trust.manifestUrl,trust,data,65536,timeout.Token);return new System.Text.UTF8Encoding(false,true).GetString(data.ToArray());}}
+            using(CancellationTokenSource timeout=CancellationTokenSource.CreateLinkedTokenSource(cancel)){timeout.CancelAfter(TimeSpan.FromSeconds(15));using(MemoryStream data=new MemoryStream()){await Copy(trust.manifestUrl,trust,data,Vehicles.PlatformReleaseData.EnvelopeLimit,timeout.Token);return new System.Text.UTF8Encoding(false,true).GetString(data.ToArray());}}
         }
         public async Task Download(Vehicles.PlatformRelease release,Vehicles.PlatformUpdateTrust trust,string path,Action<long> progress=null,CancellationToken cancel=default){
             // Only a release that carries verified digests may be downloaded.

@@ -225,9 +225,9 @@ public sealed class ReleaseStore
     /// unchanged both since the attempt started and now.
     /// </summary>
     public static bool CanFallback(InstalledRelease? prior, LaunchAttempt attempt, string currentFingerprint) =>
-        prior?.healthy is { orderly: true, saveContract: 1 } && prior.healthy.build == prior.build && Path.GetFullPath(prior.healthy.saveRoot) == Path.GetFullPath(attempt.saveRoot) &&
+        prior?.healthy is { orderly: true, saveContract: PlatformReleaseData.SaveContract } && prior.healthy.build == prior.build && Path.GetFullPath(prior.healthy.saveRoot) == Path.GetFullPath(attempt.saveRoot) &&
         prior.healthy.fingerprint == attempt.beforeFingerprint && currentFingerprint == attempt.beforeFingerprint;
     public static bool ValidAck(HealthyReceipt? ack, LaunchAttempt attempt) =>
-        ack != null && ack.nonce == attempt.nonce && ack.pid == attempt.pid && ack.build == attempt.build && ack.saveContract == 1 &&
+        ack != null && ack.nonce == attempt.nonce && ack.pid == attempt.pid && ack.build == attempt.build && ack.saveContract == PlatformReleaseData.SaveContract &&
         !string.IsNullOrEmpty(ack.saveRoot) && Path.IsPathFullyQualified(ack.saveRoot) && PlatformReleaseData.Digest(ack.catalogHash) && ack.contentVersion >= 0;
 }

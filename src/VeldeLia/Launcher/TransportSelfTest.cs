@@ -37,7 +37,7 @@ static class TransportSelfTest
  {
   // The fixed seed keeps the data reproducible. The extra 317 bytes leave a short final chunk
   // after two 8 MiB chunks.
-  string File(string name)=>Path.Combine(root,"range-"+name);var data=new byte[16*1024*1024+317];new Random(1234).NextBytes(data);
+  string File(string name)=>Path.Combine(root,"range-"+name);var data=new byte[2*BoundedTransport.ChunkBytes+317];new Random(1234).NextBytes(data);
   var release=new PlatformRelease{bytes=data.Length,sha256=PlatformReleaseData.Hash(data),digest=new('d',64),artifactUrl="https://example.test/ranged.zip"};
   var tries=new Dictionary<long,int>();var identity=true;
   HttpResponseMessage Response(HttpRequestMessage request,bool drop=false)
@@ -56,7 +56,7 @@ static class TransportSelfTest
   {identity&=request.Headers.AcceptEncoding.Any(v=>v.Value=="identity");long start=request.Headers.Range!.Ranges.Single().From!.Value;tries.TryGetValue(start,out int n);tries[start]=++n;
    // The first try at 8 MiB answers 503 and the next try succeeds. Together with the reset at 0
    // this gives 5 hits: two at 0, two at 8 MiB and one at 16 MiB for the 317-byte tail.
-   if(start==8*1024*1024L&&n==1)return new(HttpStatusCode.ServiceUnavailable);
+   if(start==BoundedTransport.ChunkBytes&&n==1)return new(HttpStatusCode.ServiceUnavailable);
    return Response(request,start==0&&n==1);
   });
   string complete=File("drops");using(var net=Transport(handler))await net.Download(release,trust,complete);
@@ -66,19 +66,19 @@ static class TransportSelfTest
   using(var net=Transport(always)){net.Backoff=(_,_)=>{delays++;return Task.CompletedTask;};await reject(()=>net.Download(release,trust,File("attempts")),"four-attempt bounded failure");}
   check(always.Hits==4&&delays==3&&!System.IO.File.Exists(File("attempts")),"exact retry cap preserves noninstallable partial");
   string restart=File("restart");using var cancel=new CancellationTokenSource();using(var net=Transport(new((request,_)=>Response(request))))
-   {await reject(()=>net!.Download(release,trust,restart,committed=>{if(committed==8*1024*1024L&&Committed(restart)==8*1024*1024L)cancel.Cancel();},cancel.Token),"cancel after flushed chunk");
-    check(Committed(restart)==8*1024*1024L&&!System.IO.File.Exists(restart),"cancel persists exactly one flushed chunk");}
+   {await reject(()=>net!.Download(release,trust,restart,committed=>{if(committed==BoundedTransport.ChunkBytes&&Committed(restart)==BoundedTransport.ChunkBytes)cancel.Cancel();},cancel.Token),"cancel after flushed chunk");
+    check(Committed(restart)==BoundedTransport.ChunkBytes&&!System.IO.File.Exists(restart),"cancel persists exactly one flushed chunk");}
   // Adds 3 bytes past the committed 8 MiB to stand for an interrupted tail. The resume must cut
   // them off and make 2 requests, at 8 MiB and 16 MiB.
   using(var stream=new FileStream(restart+".partial",FileMode.Append))stream.Write(new byte[]{99,98,97});
   Handler resume=new((request,_)=>Response(request));
-  using(var net=Transport(resume))await net.Download(release,trust,restart);check(resume.Starts[0]==8*1024*1024L&&resume.Hits==2&&PlatformReleaseData.FileHash(restart)==release.sha256,"new downloader resumes verified prefix and truncates interrupted tail");
+  using(var net=Transport(resume))await net.Download(release,trust,restart);check(resume.Starts[0]==BoundedTransport.ChunkBytes&&resume.Hits==2&&PlatformReleaseData.FileHash(restart)==release.sha256,"new downloader resumes verified prefix and truncates interrupted tail");
   // Flips the first byte of the saved prefix so it no longer matches prefixSha256. The download
   // must fail before any request.
-  string corrupt=File("corrupt");Prefix(corrupt,8*1024*1024L);using(var stream=new FileStream(corrupt+".partial",FileMode.Open,FileAccess.Write))stream.WriteByte((byte)(data[0]^1));
+  string corrupt=File("corrupt");Prefix(corrupt,BoundedTransport.ChunkBytes);using(var stream=new FileStream(corrupt+".partial",FileMode.Open,FileAccess.Write))stream.WriteByte((byte)(data[0]^1));
   Handler untouched=new((request,_)=>Response(request));using(var net=Transport(untouched))await reject(()=>net.Download(release,trust,corrupt),"modified saved prefix");
   check(untouched.Hits==0&&!System.IO.File.Exists(corrupt),"corrupt prefix cannot trigger network or installation");
-  foreach(var field in new[]{"manifestDigest","url","bytes","sha256"}){string target=File("identity-"+field);long committed=8L<<20;
+  foreach(var field in new[]{"manifestDigest","url","bytes","sha256"}){string target=File("identity-"+field);long committed=BoundedTransport.ChunkBytes;
    var meta=new Dictionary<string,object>{["manifestDigest"]=release.digest,["url"]=release.artifactUrl,["bytes"]=release.bytes,["sha256"]=release.sha256,["committed"]=committed,["prefixSha256"]=PlatformReleaseData.Hash(data.AsSpan(0,(int)committed).ToArray())};
    // Alters only one bound field. The stale checkpoint must then be dropped and the download
    // restarted from 0.
@@ -88,7 +88,7 @@ static class TransportSelfTest
    check(handler.Starts[0]==0&&PlatformReleaseData.FileHash(target)==release.sha256,"checkpoint binds "+field);
   }
   foreach(var mode in new[]{"200","wrong-start","wrong-total","encoding","length","redirect","403","overflow"})
-  {string target=File("bad-"+mode);Prefix(target,8L<<20);
+  {string target=File("bad-"+mode);Prefix(target,BoundedTransport.ChunkBytes);
    handler=new((request,_)=>
    {var response=Response(request);var range=request.Headers.Range!.Ranges.Single();
     switch(mode){
@@ -105,7 +105,7 @@ static class TransportSelfTest
     return response;});
    using(var net=Transport(handler))await reject(()=>net.Download(release,trust,target),"range abuse "+mode);
    // Protocol failures get a single hit, and the checkpoint stays at 8 MiB.
-   check(handler.Hits==1&&Committed(target)==8*1024*1024L&&!System.IO.File.Exists(target),"protocol failures never retry/append/promote: "+mode);}
+   check(handler.Hits==1&&Committed(target)==BoundedTransport.ChunkBytes&&!System.IO.File.Exists(target),"protocol failures never retry/append/promote: "+mode);}
 
   string disk=File("disk");int checkpointWrites=0;
   Handler diskHandler=new((request,_)=>Response(request));
