@@ -66,7 +66,7 @@ static class TransportSelfTest
   using(var net=Transport(always)){net.Backoff=(_,_)=>{delays++;return Task.CompletedTask;};await reject(()=>net.Download(release,trust,File("attempts")),"four-attempt bounded failure");}
   check(always.Hits==4&&delays==3&&!System.IO.File.Exists(File("attempts")),"exact retry cap preserves noninstallable partial");
   string restart=File("restart");using var cancel=new CancellationTokenSource();using(var net=Transport(new((request,_)=>Response(request))))
-   {await reject(()=>net!.Download(release,trust,restart,committed=>{if(committed==BoundedTransport.ChunkBytes&&Committed(restart)==BoundedTransport.ChunkBytes)cancel.Cancel();},cancel.Token),"cancel after flushed chunk");
+   {await reject(()=>net.Download(release,trust,restart,committed=>{if(committed==BoundedTransport.ChunkBytes&&Committed(restart)==BoundedTransport.ChunkBytes)cancel.Cancel();},cancel.Token),"cancel after flushed chunk");
     check(Committed(restart)==BoundedTransport.ChunkBytes&&!System.IO.File.Exists(restart),"cancel persists exactly one flushed chunk");}
   // Adds 3 bytes past the committed 8 MiB to stand for an interrupted tail. The resume must cut
   // them off and make 2 requests, at 8 MiB and 16 MiB.

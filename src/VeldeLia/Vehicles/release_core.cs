@@ -88,7 +88,7 @@ namespace VeldeLia.Vehicles {
         /// Rejects non-objects and any key not listed. Listed keys may still be absent.
         /// </summary>
         public static Dictionary<string,object> Object(object value,params string[] keys){
-            Dictionary<string,object> result=value as Dictionary<string,object>; if(result==null||Array.Exists(result.Keys.Cast<string>().ToArray(),k=>Array.IndexOf(keys,k)<0)) throw new InvalidDataException("Unknown content field");
+            Dictionary<string,object> result=value as Dictionary<string,object>; if(result==null||Array.Exists(result.Keys.ToArray(),k=>Array.IndexOf(keys,k)<0)) throw new InvalidDataException("Unknown content field");
             return result;
         }
         public static string String(Dictionary<string,object> d,string key){object v;string s;if(!d.TryGetValue(key,out v)||(s=v as string)==null) throw new InvalidDataException("Content string required");return s;}
